@@ -105,7 +105,7 @@ public class HeroController : MonoBehaviour
         instance = this;
         var library = gameObject.AddComponent<tk2dSpriteAnimation>();
         library.clips = new[] { "DownSlash", "v3 Down Slash", "Slash_Charged", "Sprint Attack" }
-            .Select(clip => new tk2dSpriteAnimationClip { name = clip, frames = new tk2dSpriteAnimationFrame[4] })
+            .Select(clip => new tk2dSpriteAnimationClip { name = clip, frames = Enumerable.Range(0, 4).Select(_ => new tk2dSpriteAnimationFrame()).ToArray() })
             .ToArray();
         var animator = gameObject.AddComponent<tk2dSpriteAnimator>();
         animator.Library = library;
@@ -210,20 +210,23 @@ public class HeroController : MonoBehaviour
             new CheckIfCrestEquipped { Crest = Crest("Reaper"), trueEvent = Event("REAPER") },
             new CheckIfCrestEquipped { Crest = Crest("Wanderer"), trueEvent = Event("WANDERER") },
         ], ("REAPER", "Reaper Antic"), ("WANDERER", "Wanderer Nml"), ("FINISHED", "Attack Antic"));
-        foreach (string antic in new[] { "Attack Antic", "Reaper Antic", "Wanderer Nml", "Wanderer Alt" })
+        // Each antic plays the run-slash clip and waits out the crest's vanilla windup.
+        foreach (var (antic, windup) in new[] { ("Attack Antic", 0.1667f), ("Reaper Antic", 0.125f), ("Wanderer Nml", 0.1111f), ("Wanderer Alt", 0.1111f) })
         {
-            sprintFSM.Fsm.AddState(antic, [], ("FINISHED", "Attack"));
+            sprintFSM.Fsm.AddState(antic, [
+                new Tk2dPlayAnimation { clipName = "Sprint Attack" }, new Wait { time = new FsmFloat { Value = windup } },
+            ], ("FINISHED", "Attack"));
         }
-        sprintFSM.Fsm.AddState("Attack", [], ("FINISHED", "Idle"));
+        sprintFSM.Fsm.AddState("Attack", [new Wait { time = new FsmFloat { Value = 0.25f } }], ("FINISHED", "Idle"));
 
         // "Was Up Pressed" is the input's, set when bind is pressed.
         PlayMakerFSM bind = Fsm("Bind");
         FsmVariables vars = bind.FsmVariables;
-        vars.GetFsmInt("Current Silk Cost").Value = 9;
-        vars.GetFsmInt("Heal Amount").Value = 3;
         vars.GetFsmFloat("Bind Time").Value = 1.2f;
         bind.Fsm.AddState("Idle", [], ("BIND", "Can Bind?"));
         bind.Fsm.AddState("Can Bind?", [
+            new SetIntValue { intVariable = vars.GetFsmInt("Current Silk Cost"), intValue = 9 },
+            new SetIntValue { intVariable = vars.GetFsmInt("Heal Amount"), intValue = 3 },
             new PlayerdataIntCompare { intName = "silk", integer2 = vars.GetFsmInt("Current Silk Cost"), lessThan = Event("CANCEL") },
         ], ("CANCEL", "Idle"), ("FINISHED", "Bind Bell?"));
         bind.Fsm.AddState("Bind Bell?", [new CheckIfToolEquipped { toolName = "Warding Bell" }], ("FINISHED", "Quick Bind?"));
@@ -244,7 +247,9 @@ public class HeroController : MonoBehaviour
 
         PlayMakerFSM nailArts = Fsm("Nail Arts");
         nailArts.Fsm.AddState("Idle", [], ("NAIL ART", "Get Charge Slash"));
-        nailArts.Fsm.AddState("Get Charge Slash", [], ("FINISHED", "Antic Type"));
+        nailArts.Fsm.AddState("Get Charge Slash", [
+            new GetChargeSlash { storeValue = nailArts.FsmVariables.GetFsmGameObject("Current Charge Slash") },
+        ], ("FINISHED", "Antic Type"));
         nailArts.Fsm.AddState("Antic Type", [
             new CheckIfCrestEquipped { Crest = Crest("Wanderer"), trueEvent = Event("WANDERER") },
         ], ("WANDERER", "Wanderer Attack"), ("FINISHED", "Do Slash"));
@@ -257,6 +262,19 @@ public class HeroController : MonoBehaviour
         var fsm = gameObject.AddComponent<PlayMakerFSM>();
         fsm.FsmName = name;
         return fsm;
+    }
+
+    /// <summary>Stores the equipped crest's Needle Strike slash.</summary>
+    private sealed class GetChargeSlash : FsmStateAction
+    {
+        public FsmGameObject storeValue;
+
+        public override void OnEnter()
+        {
+            HeroController hero = Owner.GetComponent<HeroController>();
+            storeValue.Value = hero.configs.First(group => group.Config == hero.Config).ChargeSlash;
+            Finish();
+        }
     }
 
     public class ConfigGroup
@@ -460,7 +478,7 @@ public class BindOrbHudFrame : MonoBehaviour
     {
         animProxy = gameObject.AddComponent<AnimProxy>();
         animProxy.clips = new[] { "Idle", "Full A", "Wanderer Idle", "Wanderer Full" }
-            .Select(clip => new tk2dSpriteAnimationClip { name = clip, frames = new tk2dSpriteAnimationFrame[3] })
+            .Select(clip => new tk2dSpriteAnimationClip { name = clip, frames = Enumerable.Range(0, 3).Select(_ => new tk2dSpriteAnimationFrame()).ToArray() })
             .ToArray();
         animator = gameObject.AddComponent<tk2dSpriteAnimator>();
         animator.Library = animProxy;

@@ -93,7 +93,8 @@ namespace HutongGames.PlayMaker
             {
                 action.Finished = false;
             }
-            foreach (FsmStateAction action in Running())
+            // An action is checked as its turn comes, so an earlier action can switch it on or off.
+            foreach (FsmStateAction action in ActiveState.Actions.ToList().Where(action => action.Enabled))
             {
                 action.OnEnter();
                 if (entry != _entries)
@@ -303,6 +304,49 @@ namespace HutongGames.PlayMaker.Actions
             {
                 Fsm.Event(trueEvent);
             }
+        }
+    }
+
+    public sealed class SetIntValue : FsmStateAction
+    {
+        public FsmInt intVariable;
+        public int intValue;
+
+        public override void OnEnter()
+        {
+            intVariable.Value = intValue;
+            Finish();
+        }
+    }
+
+    /// <summary>Finishes once time seconds have passed in the state.</summary>
+    public sealed class Wait : FsmStateAction
+    {
+        private float _elapsed;
+
+        public FsmFloat time;
+
+        public override void OnEnter() => _elapsed = 0f;
+
+        public override void OnUpdate()
+        {
+            if ((_elapsed += Time.deltaTime) >= time.Value)
+            {
+                Finish();
+            }
+        }
+    }
+
+    /// <summary>Plays the named clip on the owner's sprite animator.</summary>
+    public sealed class Tk2dPlayAnimation : FsmStateAction
+    {
+        public string clipName;
+
+        public override void OnEnter()
+        {
+            tk2dSpriteAnimator animator = Owner.GetComponent<tk2dSpriteAnimator>();
+            animator.Play(animator.GetClipByName(clipName));
+            Finish();
         }
     }
 

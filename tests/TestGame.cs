@@ -37,13 +37,15 @@ public sealed class TestGame : IDisposable
     }
 
     /// <summary>Loads a save with the crest equipped and starts a hero, as the game does.</summary>
-    public HeroController StartHero(string crestId)
+    public HeroController StartHero(string crestId) => StartHero(new PlayerData { CurrentCrestID = crestId });
+
+    public HeroController StartHero(PlayerData save)
     {
         if (HeroController.instance)
         {
             UnityEngine.Object.Destroy(HeroController.instance.gameObject);
         }
-        PlayerData.instance = new PlayerData { CurrentCrestID = crestId };
+        PlayerData.instance = save;
         var hero = new GameObject("Hero").AddComponent<HeroController>();
         EngineLoop.RunFrame();
         return hero;
@@ -65,4 +67,10 @@ public abstract class GameTest
     }
 
     protected TestGame Game { get; }
+
+    protected static HealthManager Enemy() => new GameObject("Enemy").AddComponent<HealthManager>();
+
+    /// <summary>One hit of the slash on the enemy, as its hitbox touching the enemy would deal.</summary>
+    protected static void Hit(GameObject slash, HealthManager enemy) =>
+        slash.GetComponentsInChildren<DamageEnemies>(true)[0].DoDamage(enemy.gameObject, true);
 }
