@@ -110,6 +110,11 @@ public class HeroController : MonoBehaviour
         var animator = gameObject.AddComponent<tk2dSpriteAnimator>();
         animator.Library = library;
         gameObject.AddComponent<HeroAnimationController>().animator = animator;
+        // The Wanderer crest overrides the charged slash with its multi-hit clip.
+        var wandererLibrary = new GameObject("Wanderer Anims").AddComponent<tk2dSpriteAnimation>();
+        wandererLibrary.transform.SetParent(transform);
+        wandererLibrary.clips = [new tk2dSpriteAnimationClip { name = "Slash_Charged" }];
+        ToolItemManager.GetCrestByName("Wanderer").HeroConfig.heroAnimOverrideLib = wandererLibrary;
         inputHandler = gameObject.AddComponent<InputHandler>();
 
         var attacks = new GameObject("Attacks");

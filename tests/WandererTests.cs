@@ -78,6 +78,20 @@ public sealed class WandererTests(TestGame game) : GameTest(game)
         Assert.Equal(100 - 56, enemy.hp);
     }
 
+    [Fact]
+    public void SwipeServesTheHerosOwnChargedClip()
+    {
+        var hero = StartWithEmptyHarp();
+        var animation = hero.GetComponent<HeroAnimationController>();
+        var ownClip = animation.animator.GetClipByName("Slash_Charged");
+        Assert.Same(ownClip, animation.GetClip("Slash_Charged"));
+
+        Game.Setting<CriticalStrikeTweak.WandererMode>("Wanderer", "Rework - Mode").Value =
+            CriticalStrikeTweak.WandererMode.HarpNeedleStrike;
+        NeedleStrike(hero);
+        Assert.NotSame(ownClip, animation.GetClip("Slash_Charged"));
+    }
+
     /// <summary>The harp lives as long as the plug-in: fill it, then spend it on a strike.</summary>
     private HeroController StartWithEmptyHarp()
     {
