@@ -104,7 +104,7 @@ public class HeroController : MonoBehaviour
     {
         instance = this;
         var library = gameObject.AddComponent<tk2dSpriteAnimation>();
-        library.clips = new[] { "DownSlash", "v3 Down Slash", "Slash_Charged", "Sprint Attack" }
+        library.clips = new[] { "DownSlash", "v3 Down Slash", "Slash_Charged", "Sprint Attack", "Quick Craft" }
             .Select(clip => new tk2dSpriteAnimationClip { name = clip, frames = Enumerable.Range(0, 4).Select(_ => new tk2dSpriteAnimationFrame()).ToArray() })
             .ToArray();
         var animator = gameObject.AddComponent<tk2dSpriteAnimator>();
@@ -224,17 +224,19 @@ public class HeroController : MonoBehaviour
         }
         sprintFSM.Fsm.AddState("Attack", [new Wait { time = new FsmFloat { Value = 0.25f } }], ("FINISHED", "Idle"));
 
-        // "Was Up Pressed" is the input's, set when bind is pressed.
         PlayMakerFSM bind = Fsm("Bind");
         FsmVariables vars = bind.FsmVariables;
         vars.GetFsmFloat("Bind Time").Value = 1.2f;
         bind.Fsm.AddState("Idle", [], ("BIND", "Can Bind?"));
         bind.Fsm.AddState("Can Bind?", [
+            new GetUpPressed { storeValue = vars.GetFsmBool("Was Up Pressed") },
             new SetIntValue { intVariable = vars.GetFsmInt("Current Silk Cost"), intValue = 9 },
             new SetIntValue { intVariable = vars.GetFsmInt("Heal Amount"), intValue = 3 },
             new PlayerdataIntCompare { intName = "silk", integer2 = vars.GetFsmInt("Current Silk Cost"), lessThan = Event("CANCEL") },
         ], ("CANCEL", "Idle"), ("FINISHED", "Bind Bell?"));
-        bind.Fsm.AddState("Bind Bell?", [new CheckIfToolEquipped { toolName = "Warding Bell" }], ("FINISHED", "Quick Bind?"));
+        bind.Fsm.AddState("Bind Bell?", [
+            new TakeSilk { amount = vars.GetFsmInt("Current Silk Cost") }, new CheckIfToolEquipped { toolName = "Warding Bell" },
+        ], ("FINISHED", "Quick Bind?"));
         bind.Fsm.AddState("Quick Bind?", [
             new CheckIfToolEquipped { toolName = "Injector Band" },
             new FloatMultiply { floatVariable = vars.GetFsmFloat("Bind Time"), multiplyBy = new FsmFloat { Value = 0.5f } },
@@ -243,8 +245,8 @@ public class HeroController : MonoBehaviour
             new CheckIfCrestEquipped { Crest = Crest("Toolmaster"), trueEvent = Event("TRUE") },
         ], ("TRUE", "Quick Craft Start"), ("FINISHED", "Bind Heal"));
         bind.Fsm.AddState("Quick Craft Start", [], ("FINISHED", "QC Start Ground"));
-        bind.Fsm.AddState("QC Start Ground", [], ("FINISHED", "Crafting Started"));
-        bind.Fsm.AddState("QC Start Air", [], ("FINISHED", "Crafting Started"));
+        bind.Fsm.AddState("QC Start Ground", [new Tk2dPlayAnimation { clipName = "Quick Craft" }], ("FINISHED", "Crafting Started"));
+        bind.Fsm.AddState("QC Start Air", [new Tk2dPlayAnimation { clipName = "Quick Craft" }], ("FINISHED", "Crafting Started"));
         bind.Fsm.AddState("Crafting Started", [new SendEventToRegister { eventName = "QUICK CRAFTING" }],
             ("FINISHED", "Quick Craft Burst"));
         bind.Fsm.AddState("Quick Craft Burst", [new TryReplenishTools()], ("FINISHED", "Idle"));
@@ -278,6 +280,30 @@ public class HeroController : MonoBehaviour
         {
             HeroController hero = Owner.GetComponent<HeroController>();
             storeValue.Value = hero.configs.First(group => group.Config == hero.Config).ChargeSlash;
+            Finish();
+        }
+    }
+
+    /// <summary>Stores whether Up is held as bind is pressed.</summary>
+    private sealed class GetUpPressed : FsmStateAction
+    {
+        public FsmBool storeValue;
+
+        public override void OnEnter()
+        {
+            storeValue.Value = Owner.GetComponent<InputHandler>().inputActions.Up.IsPressed;
+            Finish();
+        }
+    }
+
+    /// <summary>Takes the bind's Silk cost from the player's Silk.</summary>
+    private sealed class TakeSilk : FsmStateAction
+    {
+        public FsmInt amount;
+
+        public override void OnEnter()
+        {
+            PlayerData.instance.silk -= amount.Value;
             Finish();
         }
     }

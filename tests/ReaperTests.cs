@@ -115,13 +115,16 @@ public sealed class ReaperTests(TestGame game) : GameTest(game)
     public void UpAndBindIsAHarvestBindThatStartsSilkStealWithoutHealing()
     {
         var hero = Game.StartHero(new PlayerData { CurrentCrestID = "Reaper", silk = 5 });
+        ToolItemManager.SetEquippedTools("Reaper", [null, null, null, "Injector Band"]);
         var bind = hero.GetFsm("Bind");
         hero.inputHandler.inputActions.Up.IsPressed = true;
-        bind.FsmVariables.GetFsmBool("Was Up Pressed").Value = true;
 
         bind.Fsm.Event(FsmEvent.GetFsmEvent("BIND"));
         Assert.True(hero.ReaperState.IsInReaperMode);
         Assert.Equal(0, bind.FsmVariables.GetFsmInt("Heal Amount").Value);
+        Assert.Equal(1, PlayerData.instance.silk);
+        var animator = hero.GetComponent<tk2dSpriteAnimator>();
+        Assert.Equal(("Quick Craft", 2 * animator.CurrentClip.fps), (animator.CurrentClip.name, animator.ClipFps));
 
         hero.ResetReaperCrestState();
         Game.Setting<bool>("Reaper", "Bind - Harvest Bind on Up").Value = false;
