@@ -60,8 +60,15 @@ public sealed class PluginTests(TestGame game) : GameTest(game)
         Assert.Equal(5, Game.Setting<int>("Hunter", "Focus - Lost per hit").Value);
 
         focus.Select();
+        Game.StartHero("Hunter");
         Input.PressKey(KeyCode.Backspace);
         EngineLoop.RunFrame();
+        Assert.Equal(5, Game.Setting<int>("Hunter", "Focus - Lost per hit").Value);
+
+        Time.timeScale = 0f;
+        Input.PressKey(KeyCode.Backspace);
+        EngineLoop.RunFrame();
+        Time.timeScale = 1f;
         Assert.Equal(6, Game.Setting<int>("Hunter", "Focus - Lost per hit").Value);
         Assert.Equal(6, focus.Model.GetValue());
         Assert.Equal(0.05f, windup.Model.GetValue());

@@ -1,6 +1,6 @@
 /*
  * Sits on the plug-in's object. The mod menu screen tells it which setting is selected; pressing
- * its key puts that setting back to its default.
+ * its key in the game's menus (no hero, or the hero paused) puts that setting back to its default.
  */
 using BepInEx.Configuration;
 using UnityEngine;
@@ -15,7 +15,9 @@ internal sealed class SettingResetKey : MonoBehaviour
 
     private void Update()
     {
-        if (Selected != null && Input.GetKeyDown(Key))
+        // The selection outlives the menu, so in play (hero not paused) the key is left to the game.
+        var hero = HeroController.UnsafeInstance;
+        if (Selected != null && Input.GetKeyDown(Key) && (hero == null || hero.IsPaused()))
         {
             Selected.BoxedValue = Selected.DefaultValue;
         }
