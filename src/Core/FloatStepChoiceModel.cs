@@ -66,7 +66,7 @@ internal sealed class FloatStepChoiceModel : AbstractValueModel<float>, IChoiceM
     /// <summary>
     /// Shows up to three decimals with a dot separator whatever the locale.
     /// </summary>
-    public override LocalizedText DisplayString() => (LocalizedText)_value.ToString("0.###", CultureInfo.InvariantCulture);
+    public override LocalizedText DisplayString() => _value.ToString("0.###", CultureInfo.InvariantCulture);
 
     // Clamped to [min, max], rounded to 4 decimals.
     private bool MoveTo(float gridIndex)

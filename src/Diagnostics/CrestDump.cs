@@ -900,7 +900,7 @@ namespace RebalancedCrests.Diagnostics
 
                         try
                         {
-                            var previous = (Dictionary<string, string>)null;
+                            Dictionary<string, string> previous = null;
 
                             // Time advances by SampleStep and is clamped to the clip length, so
                             // the final sample lands exactly on the end and stops the loop. A

@@ -146,7 +146,7 @@ internal sealed class CriticalStrikeTweak : Tweak
 
     // Hits from a Needle Strike slash.
     private static bool IsNeedleStrike(HitInstance hit) =>
-        (bool)hit.Source && hit.Source.GetComponentInParent<HeroExtraNailSlash>();
+        hit.Source && hit.Source.GetComponentInParent<HeroExtraNailSlash>();
 
     // Each nail hit on an enemy that can give Silk adds a harp string.
     [HarmonyPatch(typeof(HeroController), "NailHitEnemy")]
