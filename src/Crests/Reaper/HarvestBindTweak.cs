@@ -82,10 +82,10 @@ internal sealed class HarvestBindTweak : Tweak
             }));
         }
 
-        var quickCraftStart = fsm.GetState("Crafting Started");
-        var quickCraftingEvent = quickCraftStart.GetAction<SendEventToRegister>();
-        quickCraftStart.InsertActionBefore(
-            quickCraftStart.Actions[0],
+        var craftingStarted = fsm.GetState("Crafting Started");
+        var quickCraftingEvent = craftingStarted.GetAction<SendEventToRegister>();
+        craftingStarted.InsertActionBefore(
+            craftingStarted.Actions[0],
             new CallbackAction(this, _ => quickCraftingEvent.Enabled = !_harvesting));
 
         var quickCraftBurst = fsm.GetState("Quick Craft Burst");
